@@ -9,9 +9,9 @@ using JobEstimation.ApiClient;
 using JobEstimation.Wpf.Interfaces;
 using JobEstimation.Wpf.Reports;
 using JobEstimation.Wpf.Services;
+using JobEstimation.Wpf.SowGeneration;
 using JobEstimation.Wpf.Views;
 using log4net;
-using Microsoft.Xaml.Behaviors.Core;
 using ValneNex.Core;
 using Prism.Ioc;
 using Prism.Regions;
@@ -90,6 +90,7 @@ namespace JobEstimation.Wpf
             containerRegistry.Register<EstimateClient, EstimateClient>();
             containerRegistry.Register<Authenticator>();
             containerRegistry.RegisterSingleton<AuthenticationService>();
+            containerRegistry.Register<ISowDocument, SowDocument>();
 
             // Register views from current assembly
             RegisterViews(containerRegistry);

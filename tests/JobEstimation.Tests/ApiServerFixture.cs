@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
 using JobEstimationApi;
@@ -26,6 +28,11 @@ namespace JobEstimation.Tests
             Url = $"http://127.0.0.1:{port}/";
             _server = new ApiServer(Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "seed.json"));
             _server.Start(Url);
+            // The program reads ApiEndpoint from its settings, and the test host's own settings have
+            // none: add it to the configuration that Mono keeps for the process.
+            var system = typeof(ConfigurationManager).GetProperty("ConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var config = (Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system);
+            config.AppSettings.Settings.Add("ApiEndpoint", Url);
         }
 
         public string Url { get; }

@@ -1,5 +1,6 @@
 using GongSolutions.Wpf.DragDrop;
 using JobEstimation.ApiClient;
+using JobEstimation.Common.Models;
 using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
