@@ -129,6 +129,11 @@ namespace JobEstimation.Tests
             Assert.Equal(6m, model.TotalVisitHours);
             Assert.True(model.VisitHoursTooHigh);
             Assert.False(model.VisitHoursTooLow);
+
+            // Hours given again to the deleted link bring it back.
+            new VisitLinkModel { EstimateItem = item, Visit = new SiteVisit { VisitId = Visit1 }, Hours = 1m }.Commit();
+            Assert.False(item.VisitLinks[0].IsDeleted);
+            Assert.Equal(1m, item.VisitLinks[0].Hours);
         }
 
         [Fact]

@@ -48,7 +48,9 @@ namespace JobEstimation.Wpf.Models
                 }
                 else
                 {
+                    // Hours given again to a soft-deleted link bring it back.
                     visitLink.Hours = Hours;
+                    visitLink.IsDeleted = false;
                 }
                 return;
             }
