@@ -42,6 +42,8 @@ namespace JobEstimation.Tests
         public async Task CheckUpdateExistsComparesTheReleaseWithTheRunningVersion()
         {
             Assert.False(await Updater(_folder).CheckUpdateExists());
+            using (var server = new FolderServer(_folder))
+                Assert.False(await Updater(server.Url).CheckUpdateExists());
 
             WriteRelease(new Version(Running.Major + 1, 0, 0, 0));
             Assert.True(await Updater(_folder).CheckUpdateExists());
