@@ -21,11 +21,7 @@ namespace JobEstimation.Tests
 
         public ApiServerFixture()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
+            Url = FreeLoopbackUrl();
             _server = new ApiServer(Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "seed.json"));
             _server.Start(Url);
             // The program reads ApiEndpoint from its settings, and the test host's own settings have
@@ -36,6 +32,18 @@ namespace JobEstimation.Tests
         }
 
         public string Url { get; }
+
+        /// <summary>
+        /// An http prefix on a loopback port that is free now.
+        /// </summary>
+        public static string FreeLoopbackUrl()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return $"http://127.0.0.1:{port}/";
+        }
 
         public void Dispose() => _server.Stop();
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -103,10 +102,7 @@ namespace JobEstimation.Tests
 
             public FolderServer(string folder)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-                probe.Stop();
+                Url = ApiServerFixture.FreeLoopbackUrl();
                 _listener.Prefixes.Add(Url);
                 _listener.Start();
                 Task.Run(() =>
