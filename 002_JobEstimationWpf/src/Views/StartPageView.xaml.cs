@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 
 namespace JobEstimation.Wpf.Views
 {
@@ -10,6 +12,17 @@ namespace JobEstimation.Wpf.Views
         public StartPageView()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// A double-click on a row of a list runs the command that the list holds in its Tag.
+        /// </summary>
+        private void OnRowDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            var list = (ListView)sender;
+            if (ItemsControl.ContainerFromElement(list, (DependencyObject)e.OriginalSource) is ListViewItem
+                && list.Tag is ICommand command && command.CanExecute(null))
+                command.Execute(null);
         }
     }
 }
