@@ -573,6 +573,11 @@ namespace JobEstimation.Wpf.Models
                 var from = list.IndexOf(sourceItem);
                 var to = dropInfo.InsertIndex;
 
+                // InsertIndex counts the dragged item still in place, Move counts it taken out, so a
+                // move down lands one place higher.
+                if (from < to)
+                    to--;
+
                 // InsertIndex may equal Count when dropping after the last row, which Move would
                 // reject, so it is clamped to the last position.
                 if (to >= list.Count)
@@ -598,6 +603,8 @@ namespace JobEstimation.Wpf.Models
                 var from = list.IndexOf(sourceItem);
                 var to = dropInfo.InsertIndex;
 
+                if (from < to)
+                    to--;
                 if (to >= list.Count)
                     to = list.Count - 1;
 
@@ -619,6 +626,8 @@ namespace JobEstimation.Wpf.Models
                 var from = list.IndexOf(sourceItem);
                 var to = dropInfo.InsertIndex;
 
+                if (from < to)
+                    to--;
                 if (to >= list.Count)
                     to = list.Count - 1;
 
