@@ -1,6 +1,8 @@
 // Stands in for the Job Estimation API server: every route JobEstimation.ApiClient calls, served on
 // HttpListener from data held in memory and seeded from seed.json.
-// Auth: the bearer token is taken as a user's e-mail; a missing or unknown one answers 401.
+// Auth: a JWT bearer (three dot-separated base64url parts), such as the program's signed-in token, names
+// its caller in the payload's claim preferred_username, else upn, else email; its signature is not checked
+// (the real server checks it). Any other bearer is taken as the e-mail. No or an unknown user answers 401.
 // Permissions: role "Administrator" gives ManageUsers and SetSow; role "Manager" gives SetSow.
 // Every list but the templates holds only non-templates; "unmapped" ones are those with no CompanyId.
 // Unknown records and routes answer 404, malformed requests 400.
@@ -71,7 +73,7 @@ namespace JobEstimationApi
             try
             {
                 var auth = req.Headers["Authorization"] ?? "";
-                var email = auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : "";
+                var email = CallerEmail(auth.StartsWith("Bearer ") ? auth.Substring(7).Trim() : "");
                 var caller = _d.Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
                 if (caller == null)
                     status = 401;
@@ -89,6 +91,25 @@ namespace JobEstimationApi
             ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
+        }
+
+        // A JWT's e-mail claim; a bearer that doesn't decode as one is the e-mail itself.
+        private static string CallerEmail(string bearer)
+        {
+            var parts = bearer.Split('.');
+            if (parts.Length != 3)
+                return bearer;
+            try
+            {
+                var b64 = parts[1].Replace('-', '+').Replace('_', '/');
+                var json = Encoding.UTF8.GetString(Convert.FromBase64String(b64.PadRight((b64.Length + 3) / 4 * 4, '=')));
+                var claims = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+                foreach (var claim in new[] { "preferred_username", "upn", "email" })
+                    if (claims.TryGetValue(claim, out var value) && value is string email)
+                        return email;
+                return "";
+            }
+            catch (Exception) { return bearer; }
         }
 
         private object Route(string method, string[] s, NameValueCollection q, string body, User caller)
