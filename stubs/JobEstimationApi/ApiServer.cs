@@ -37,6 +37,9 @@ namespace JobEstimationApi
         private readonly HttpListener _listener = new HttpListener();
         private int _itemId, _linkId;
 
+        /// <summary>The seed.json that ships beside the server.</summary>
+        public static string SeedBeside => Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "seed.json");
+
         public ApiServer(string seedFile)
         {
             _d = JsonConvert.DeserializeObject<Data>(File.ReadAllText(seedFile));
@@ -262,8 +265,7 @@ namespace JobEstimationApi
         public static void Main(string[] args)
         {
             var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5080/";
-            var seed = Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "seed.json");
-            new ApiServer(seed).Start(prefix);
+            new ApiServer(ApiServer.SeedBeside).Start(prefix);
             Console.WriteLine("Job Estimation API stand-in listening on " + prefix);
             Thread.Sleep(Timeout.Infinite);
         }

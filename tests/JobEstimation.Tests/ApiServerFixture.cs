@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using System.Reflection;
 using System.Net;
 using System.Net.Sockets;
@@ -22,7 +21,7 @@ namespace JobEstimation.Tests
         public ApiServerFixture()
         {
             Url = FreeLoopbackUrl();
-            _server = new ApiServer(Path.Combine(Path.GetDirectoryName(typeof(ApiServer).Assembly.Location), "seed.json"));
+            _server = new ApiServer(ApiServer.SeedBeside);
             _server.Start(Url);
             // The program reads ApiEndpoint from its settings, and the test host's own settings have
             // none: add it to the configuration that Mono keeps for the process.
