@@ -170,7 +170,7 @@ namespace ValneNex.Core
                 if (!IsInsideFolder(Configuration.UpdatePath, filePath))
                     return false;
 
-                System.IO.File.Copy(filePath, path);
+                System.IO.File.Copy(filePath, path, true);
 
                 return true;
             }

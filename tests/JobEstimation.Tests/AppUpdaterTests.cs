@@ -73,6 +73,8 @@ namespace JobEstimation.Tests
                 for (var i = 0; i < 100 && !File.Exists(log); i++)
                     Thread.Sleep(50);
                 Assert.Contains("/i " + package, File.ReadAllText(log));
+                // The package of an earlier attempt is still there: it is replaced.
+                Assert.True(await updater.InstallUpdate());
 
                 updater.Cleanup();
                 Assert.False(Directory.Exists(Path.GetDirectoryName(package)));
