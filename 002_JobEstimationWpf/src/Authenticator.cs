@@ -110,7 +110,7 @@ namespace JobEstimation.Wpf
             // fall through to Debug.
             app = PublicClientApplicationBuilder.Create(_clientId)
                 .WithRedirectUri(_redirectUri)
-                .WithAuthority(AzureCloudInstance.AzurePublic, _tenantId)
+                .WithAuthority(_authority)
                 .WithLogging((level, message, pii) =>
                 {
                     var logMessage = $"[MSAL:{level}] {message}";
@@ -204,14 +204,15 @@ namespace JobEstimation.Wpf
                 AuthConfig.CurrentConfig.Token = result.AccessToken;
                 log.Info($"[{correlationId}] Token stored with expiration: {result.ExpiresOn.DateTime}");
                 
-                // Every successful Authenticate replaces this delegate. The refresh runs on a
-                // thread-pool thread and the caller does not wait for it.
+                // Every successful Authenticate replaces this delegate. The refresh runs on the UI
+                // thread, which the sign-in window and Shutdown need, and the caller does not wait
+                // for it.
                 AuthConfig.CurrentConfig.RefreshMethod = () =>
                 {
                     var refreshCorrelationId = Guid.NewGuid().ToString();
                     log.Info($"[{refreshCorrelationId}] Token refresh requested");
                     
-                    Task.Run(async () =>
+                    Application.Current.Dispatcher.InvokeAsync(async () =>
                     {
                         try
                         {

@@ -179,6 +179,13 @@ namespace Syncfusion.DocIO.DLS
             return s;
         }
 
+        // Releases the document model once it is saved.
+        public void Close()
+        {
+            styles.Clear();
+            sections.Clear();
+        }
+
         public void Save(Stream stream, FormatType formatType)
         {
             using (var pkg = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))

@@ -124,8 +124,8 @@ namespace JobEstimation.Wpf.Models
 			SelectedAvailableRole = null;
 			SelectedOwnedRole = null;
 
-			// HasChanges is not reset here.
 			RebuildRoleCollections();
+			UpdateHasChanges();
 		}
 
 		private void RebuildRoleCollections()

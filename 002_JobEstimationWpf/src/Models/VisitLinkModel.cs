@@ -55,7 +55,9 @@ namespace JobEstimation.Wpf.Models
                 return;
             }
 
-            // new visit link
+            // new visit link, unless there are no hours to link
+            if (Hours == 0m)
+                return;
             var visit = new VisitLink()
             {
                 Hours = Hours,

@@ -53,11 +53,10 @@ namespace JobEstimation.Wpf.Setup
             var startMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
             var programsDir = Path.Combine(startMenu, "Programs", "Contoso Group");
 
-            // Removing still creates the folder when absent, so an uninstall can leave an empty
-            // folder behind.
+            // Without the folder there is no shortcut to remove, and none is created.
             if (!Directory.Exists(programsDir))
             {
-                Directory.CreateDirectory(programsDir);
+                return;
             }
 
             RemoveShortCut(Path.Combine(programsDir, "JobEstimator.lnk"));

@@ -320,6 +320,7 @@ namespace JobEstimation.Wpf.SowGeneration
             headerParagraph.ParagraphFormat.HorizontalAlignment = Syncfusion.DocIO.DLS.HorizontalAlignment.Right;
 
             doc.Save(stream, FormatType.Docx);
+            doc.Close();
 
             // Rewind so the caller reads the document from its first byte.
             stream.Seek(0, SeekOrigin.Begin);

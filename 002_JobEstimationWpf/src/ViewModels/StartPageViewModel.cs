@@ -252,6 +252,7 @@ namespace JobEstimation.Wpf.ViewModels
                     if (_selectedCompany == null)
                     {
                         CompanyEstimates.Clear();
+                        UpdateCompanyHasResults();
                         return;
                     }
                     // Loading happens in the background, so UpdateCompanyHasResults here still
@@ -603,7 +604,7 @@ namespace JobEstimation.Wpf.ViewModels
                 // The token is copied onto the shared client before each call because the
                 // authentication service may have renewed it since the last call.
                 _client.Token = _authenticationService.CurrentToken;
-                var sow = false;
+                var sow = e.Sow;
                 try
                 {
                     var result = await _client.ToggleSowAsync(e.Id);
@@ -614,8 +615,8 @@ namespace JobEstimation.Wpf.ViewModels
                     _authenticationService.ProcessException(exception);
                     
                 }
-                // The item's flag is always overwritten with the result. If the call failed, the
-                // flag becomes false.
+                // The item's flag is overwritten with the result. If the call failed, the flag
+                // keeps its value.
                 await Dispatcher.BeginInvoke((Action) (() =>
                 {
                     e.Sow = sow;
@@ -639,6 +640,8 @@ namespace JobEstimation.Wpf.ViewModels
         private void OnRefreshCompanyEstimates()
         {
             // This reads the selected customer directly, so it needs a customer to be selected.
+            if (_selectedCompany == null)
+                return;
             Task.Run(async () =>
             {
                 await LoadCompany(_selectedCompany.Id);
@@ -682,9 +685,11 @@ namespace JobEstimation.Wpf.ViewModels
             var pages = TotalEstimates / _recentPageSize;
             if (TotalEstimates % _recentPageSize > 0) pages++;
             RecentPages = pages;
-            // This jumps to the first page, which fires the load through the CurrentRecentPage
-            // setter. If it is already 1, no fetch happens from here.
-            CurrentRecentPage = 1;
+            // With no page yet, or a page past the last, this jumps to the first page, which fires
+            // the load through the CurrentRecentPage setter. If it is already 1, or the current
+            // page still exists, no fetch happens from here.
+            if (CurrentRecentPage == 0 || CurrentRecentPage > pages)
+                CurrentRecentPage = 1;
         }
 
         private void SetRecentPage(int pageNum)
@@ -803,8 +808,10 @@ namespace JobEstimation.Wpf.ViewModels
                     throw;
                 }
 
+                // Cleared again beside the adds, so two loads at once don't both add their rows.
                 await Dispatcher.BeginInvoke((Action) (() =>
                 {
+                    Templates.Clear();
                     foreach (var estimate in estimates)
                     {
                         Templates.Add(estimate);
@@ -957,20 +964,32 @@ namespace JobEstimation.Wpf.ViewModels
                 return;
             }
 
-            _searchTimer.Stop();
-            _searchTimer.Start();
+            // The timer fires on a pool thread, which may clear the field meanwhile.
+            var timer = _searchTimer;
+            timer?.Stop();
+            timer?.Start();
         }
 
         private void SearchTimerOnTick(object sender, EventArgs e)
         {
-            _searchTimer.Stop();
+            ((Timer)sender).Stop();
             // Clearing the timer means the next change to a search field creates a fresh timer.
             _searchTimer = null;
             Task.Run(async () =>
             {
                 // The filters are read when the timer fires, so the search uses the latest values
                 // of all three fields.
-                var results = await _client.GetSearchResultsAsync(SearchCompany, SearchJobType, SearchText);
+                _client.Token = _authenticationService.CurrentToken;
+                ObservableCollection<SearchResultModel> results;
+                try
+                {
+                    results = await _client.GetSearchResultsAsync(SearchCompany, SearchJobType, SearchText);
+                }
+                catch (Exception exception)
+                {
+                    _authenticationService.ProcessException(exception);
+                    return;
+                }
                 Dispatcher.BeginInvoke((Action) (() =>
                 {
                     SearchEstimates = new ObservableCollection<SearchResultModel>(results);
