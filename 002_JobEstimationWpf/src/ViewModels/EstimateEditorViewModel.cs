@@ -230,9 +230,8 @@ namespace JobEstimation.Wpf.ViewModels
 
         private void OnApplyVisitHours()
         {
-            // A visit the item has no link to stays unlinked while its hours are 0.
-            foreach (var linked in LinkedVisits.Where(l => l.VisitLink.Hours != 0 ||
-                CurrentItem.EstimateItem.VisitLinks.Any(vl => vl.NewVisitId == l.Visit.VisitId)))
+            // Commit leaves a visit the item has no link to unlinked while its hours are 0.
+            foreach (var linked in LinkedVisits)
                 linked.VisitLink.Commit();
             CurrentItem.UpdateVisitCountAndHours();
         }
