@@ -39,16 +39,7 @@ namespace JobEstimation.Wpf
             var updateConfig = new UpdateConfig();
             updateConfig.UpdatePath = "https://updates.example/releases";
             var updater = new AppUpdater(updateConfig);
-            bool updated;
-            try
-            {
-                updated = await updater.CheckUpdateExists();
-
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            bool updated = await updater.CheckUpdateExists();
             if (updated)
             {
                 UpdatingView updatingView = new UpdatingView();

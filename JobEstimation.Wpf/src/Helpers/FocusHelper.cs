@@ -24,9 +24,9 @@ namespace JobEstimation.Wpf.Helpers
             // boxes not holding focus, stay stale.
             var focusedControl = Keyboard.FocusedElement;
 
-            if (focusedControl is TextBox)
+            if (focusedControl is TextBox textBox)
             {
-                var be = ((TextBox)focusedControl).GetBindingExpression(TextBox.TextProperty);
+                var be = textBox.GetBindingExpression(TextBox.TextProperty);
                 // The focused TextBox may have no binding on Text, in which case the expression is
                 // null and nothing is written.
                 be?.UpdateSource();

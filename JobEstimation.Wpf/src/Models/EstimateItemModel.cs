@@ -95,11 +95,11 @@ namespace JobEstimation.Wpf.Models
 		{
 			// Deleted visit links are ignored for both the count and the hours.
 			VisitCount = EstimateItem.VisitLinks.Count(vl => !vl.IsDeleted);
-			decimal totalVisitHours = TotalVisitHours = EstimateItem.VisitLinks.Where(vl => !vl.IsDeleted).Sum(vl => vl.Hours);
+			TotalVisitHours = EstimateItem.VisitLinks.Where(vl => !vl.IsDeleted).Sum(vl => vl.Hours);
 			// With 6 hours required, 4 visit hours sets only TooLow, 8 sets only TooHigh, and
 			// exactly 6 sets neither.
-			VisitHoursTooLow = totalVisitHours < EstimateItem.HoursRequired;
-			VisitHoursTooHigh = totalVisitHours > EstimateItem.HoursRequired;
+			VisitHoursTooLow = TotalVisitHours < EstimateItem.HoursRequired;
+			VisitHoursTooHigh = TotalVisitHours > EstimateItem.HoursRequired;
 		}
 
 		private EstimateItem _estimateItem;

@@ -41,7 +41,6 @@ namespace JobEstimation.Wpf.Reports
     public class ReportViewerViewModel : IDialogAware
     {
         Microsoft.Reporting.WinForms.ReportViewer _viewer = null;
-        bool _isReportViewerLoaded = false;
         public ReportEstimate Estimate { get; set; }
         ILog Log = LogManager.GetLogger(typeof(ReportViewerViewModel));
 
@@ -74,7 +73,7 @@ namespace JobEstimation.Wpf.Reports
                 // inputs exist.
                 if (Estimate != null && Viewer != null)
                 {
-                    Log.Info($"Creating datasources");
+                    Log.Info("Creating datasources");
                     // Data source names must match the data set names in the report definition or
                     // rendering fails.
                     var estDs = new ReportDataSource()

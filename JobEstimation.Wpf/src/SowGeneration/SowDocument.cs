@@ -147,7 +147,7 @@ namespace JobEstimation.Wpf.SowGeneration
             WTableRow tableRow2 = detailsTable.Rows[1];
             tableRow2.Cells[0].AddParagraph().AppendText(estimate.Company?.CompanyName ?? string.Empty);
             tableRow2.Cells[0].Width = 150;
-            tableRow2.Cells[1].AddParagraph().AppendText(estimate?.SalesPerson ?? string.Empty);
+            tableRow2.Cells[1].AddParagraph().AppendText(estimate.SalesPerson ?? string.Empty);
             tableRow2.Cells[1].Width = 150;
             tableRow2.Cells[2].AddParagraph().AppendText(estimate.JobType ?? string.Empty);
             tableRow2.Cells[2].Width = 70;
@@ -181,15 +181,15 @@ namespace JobEstimation.Wpf.SowGeneration
             WTableRow tableTotalsRow2 = projectTotalsTable.Rows[1];
             // "N" formats with the current culture's separators and two decimals, matching the
             // rounding above.
-            tableTotalsRow2.Cells[0].AddParagraph().AppendText(totalTravelHours.ToString("N") ?? string.Empty);
+            tableTotalsRow2.Cells[0].AddParagraph().AppendText(totalTravelHours.ToString("N"));
             tableTotalsRow2.Cells[0].Width = 80;
-            tableTotalsRow2.Cells[1].AddParagraph().AppendText(totalTaskHoursRounded.ToString("N") ?? string.Empty);
+            tableTotalsRow2.Cells[1].AddParagraph().AppendText(totalTaskHoursRounded.ToString("N"));
             tableTotalsRow2.Cells[1].Width = 100;
-            tableTotalsRow2.Cells[2].AddParagraph().AppendText(totalHoursRounded.ToString("N") ?? string.Empty);
+            tableTotalsRow2.Cells[2].AddParagraph().AppendText(totalHoursRounded.ToString("N"));
             tableTotalsRow2.Cells[2].Width = 100;
-            tableTotalsRow2.Cells[3].AddParagraph().AppendText(totalOnsiteHoursRounded.ToString("N") ?? string.Empty);
+            tableTotalsRow2.Cells[3].AddParagraph().AppendText(totalOnsiteHoursRounded.ToString("N"));
             tableTotalsRow2.Cells[3].Width = 95;
-            tableTotalsRow2.Cells[4].AddParagraph().AppendText(totalOffsiteRounded.ToString("N") ?? string.Empty);
+            tableTotalsRow2.Cells[4].AddParagraph().AppendText(totalOffsiteRounded.ToString("N"));
             tableTotalsRow2.Cells[4].Width = 95;
 
             section.AddParagraph().AppendBreak(BreakType.LineBreak);

@@ -607,8 +607,7 @@ namespace JobEstimation.Wpf.ViewModels
                 var sow = e.Sow;
                 try
                 {
-                    var result = await _client.ToggleSowAsync(e.Id);
-                    sow = result;
+                    sow = await _client.ToggleSowAsync(e.Id);
                 }
                 catch (Exception exception)
                 {
@@ -770,22 +769,15 @@ namespace JobEstimation.Wpf.ViewModels
         #region Loaders
         public async Task LoadEstimates()
         {
-            try
+            var estCount = await _client.GetCountAsync();
+            // The count is published and paging recalculated on the UI thread, because
+            // CalculateRecentPages sets bound properties and starts the first page load.
+            await Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (() =>
             {
-                var estCount = await _client.GetCountAsync();
-                // The count is published and paging recalculated on the UI thread, because
-                // CalculateRecentPages sets bound properties and starts the first page load.
-                await Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action) (() =>
-                {
-                    TotalEstimates = estCount;
-                    CalculateRecentPages();
-                    Task.Run(LoadTemplates);
-                }));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+                TotalEstimates = estCount;
+                CalculateRecentPages();
+                Task.Run(LoadTemplates);
+            }));
         }
 
         public async Task LoadTemplates()

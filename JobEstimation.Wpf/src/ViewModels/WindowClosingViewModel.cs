@@ -12,7 +12,7 @@ namespace JobEstimation.Wpf.ViewModels
     /// </summary>
     public class WindowClosingViewModel : ViewModelBase, IDialogAware
     {
-        public string Title { get; set; } = $"Closing Window";
+        public string Title { get; set; } = "Closing Window";
 
         public WindowClosingViewModel()
         {
