@@ -519,11 +519,11 @@ namespace JobEstimation.Wpf.Models
             }
         }
 
-        private void ReOrderEstimateItems(IEnumerable<EstimateItemModel> estimates)
+        private void ReOrderEstimateItems(IEnumerable<EstimateItemModel> items)
         {
             // Sorting before numbering keeps the existing relative order and only closes gaps or
             // duplicates.
-            var list = estimates.OrderBy(e => e.Order).ToList();
+            var list = items.OrderBy(e => e.Order).ToList();
             for (var i = 0; i < list.Count; i++)
             {
                 list[i].Order = (i + 1);

@@ -58,7 +58,7 @@ namespace JobEstimation.Wpf.Models
             // new visit link, unless there are no hours to link
             if (Hours == 0m)
                 return;
-            var visit = new VisitLink()
+            var newLink = new VisitLink()
             {
                 Hours = Hours,
                 NewVisitId = Visit.VisitId,
@@ -67,15 +67,15 @@ namespace JobEstimation.Wpf.Models
             // Only the foreign key matching the item's concrete type is set; for an unsaved item
             // the Id is still 0.
             if (EstimateItem is JobItem)
-                visit.JobItemId = EstimateItem.Id;
+                newLink.JobItemId = EstimateItem.Id;
 
             if (EstimateItem is DocumentationItem)
-                visit.DocItemId = EstimateItem.Id;
+                newLink.DocItemId = EstimateItem.Id;
 
             if (EstimateItem is PreparationItem)
-                visit.PrepItemId = EstimateItem.Id;
+                newLink.PrepItemId = EstimateItem.Id;
 
-            EstimateItem.VisitLinks.Add(visit);
+            EstimateItem.VisitLinks.Add(newLink);
 
         }
     }

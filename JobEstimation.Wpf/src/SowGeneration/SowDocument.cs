@@ -91,13 +91,13 @@ namespace JobEstimation.Wpf.SowGeneration
 
             // Offsite is task hours minus linked onsite hours, e.g. 10 hours with 6 linked gives 4
             // offsite; links summing above the item's hours make this negative.
-            decimal onsiteOffsitePrepItemHours = preparationItemsHours - prepOnsiteHours;
-            decimal onsiteOffsiteJobItemHours = jobItemsHours - jobOnsiteHours;
-            decimal onsiteOffsiteDocItemHours = documentationItemsHours - docOnsiteHours;
+            decimal offsitePrepItemHours = preparationItemsHours - prepOnsiteHours;
+            decimal offsiteJobItemHours = jobItemsHours - jobOnsiteHours;
+            decimal offsiteDocItemHours = documentationItemsHours - docOnsiteHours;
             decimal totalOnsiteHours = prepOnsiteHours + jobOnsiteHours + docOnsiteHours;
             // Onsite plus offsite always equals the unrounded task hours, and travel is in
             // neither.
-            decimal totalOffsiteHours = onsiteOffsitePrepItemHours + onsiteOffsiteJobItemHours + onsiteOffsiteDocItemHours;
+            decimal totalOffsiteHours = offsitePrepItemHours + offsiteJobItemHours + offsiteDocItemHours;
 
             decimal totalOnsiteHoursRounded = Math.Round(totalOnsiteHours, 2, MidpointRounding.AwayFromZero);
             decimal totalOffsiteRounded = Math.Round(totalOffsiteHours, 2, MidpointRounding.AwayFromZero);

@@ -527,10 +527,10 @@ namespace JobEstimation.Wpf.ViewModels
             // on it are marshalled back through the Dispatcher.
             Task.Run(async () =>
             {
-                var newEstimate = 0;
+                var newEstimateId = 0;
                 try
                 {
-                    newEstimate = await _client.CopyEstimateAsync(estimate.Id);
+                    newEstimateId = await _client.CopyEstimateAsync(estimate.Id);
                 }
                 catch (Exception e)
                 {
@@ -539,7 +539,7 @@ namespace JobEstimation.Wpf.ViewModels
 
                 // Zero is treated as failure, whether the call threw or returned 0. The lists are
                 // still refreshed because the copy may have been created on the server anyway.
-                if (newEstimate == 0)
+                if (newEstimateId == 0)
                 {
                     MessageBox.Show(
                         "There was an error copying the estimate.  Check the estimate list to ensure that copy does not exist before attempting to copy again.");
@@ -549,7 +549,7 @@ namespace JobEstimation.Wpf.ViewModels
                 {
                     var navParameters = new NavigationParameters
                     {
-                        { "EstimateId", newEstimate }
+                        { "EstimateId", newEstimateId }
                     };
                     await Dispatcher.BeginInvoke((Action) (() =>
                     {
@@ -832,11 +832,11 @@ namespace JobEstimation.Wpf.ViewModels
 
             // Customers are sorted by name. The search list then gets a leading entry with a null
             // Id so the search can be run without a customer filter.
-            var combos = comps.OrderBy(c => c.CompanyName).ToList();
+            var sortedCompanies = comps.OrderBy(c => c.CompanyName).ToList();
             await Dispatcher.BeginInvoke((Action) (() =>
             {
-                Companies = combos;
-                var searchComps = new ObservableCollection<SearchCompanyModel>(combos.Select(c =>
+                Companies = sortedCompanies;
+                var searchComps = new ObservableCollection<SearchCompanyModel>(sortedCompanies.Select(c =>
                     new SearchCompanyModel() {Id = c.Id, Name = c.CompanyName}));
                 searchComps.Insert(0, new SearchCompanyModel() {Id = null, Name = ""});
                 SearchCompanies = searchComps;
